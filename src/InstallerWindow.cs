@@ -18,7 +18,7 @@ using System.Windows.Forms;
 
 namespace CalraDex {
   internal sealed partial class MainWindow : Form {
-    private async Task InstallStandardSkill(bool automatic) {
+    private async Task InstallStandardSkillCore(bool automatic) {
       if (busy || IsDisposed) return;
       ProductInventory inventory;
       try { inventory = await Task.Run(() => ProductCenterService.Read()); } catch (Exception x) { if (!automatic) MessageBox.Show(this, x.Message, "Galsalia"); return; }
@@ -55,7 +55,7 @@ namespace CalraDex {
       } finally { busy = false; if (!IsDisposed) { if (primary != null && !primary.IsDisposed) primary.Enabled = true; if (productPage) ProductCenter(); } }
     }
 
-    private async Task AutoUpdateSkillAsync() {
+    private async Task TryAutomaticSkillUpdate() {
       if (!ProductCenterService.AutomaticSkillUpdates || busy) return;
       try {
         ProductInventory inventory = await Task.Run(() => ProductCenterService.Read());
@@ -67,7 +67,7 @@ namespace CalraDex {
       } catch { }
     }
 
-    private async Task CheckReady() {
+    private async Task BeginUsing() {
       state = Engine.LoadState();
       if (state == null || !state.SkillFilesInstalled || !File.Exists(Path.Combine(state.SkillPath, "SKILL.md")))
         await InstallStandardSkill(false);
@@ -163,7 +163,7 @@ namespace CalraDex {
             Application.Run(progress); launch = progress.LaunchPath;
           }
         } else if (Array.IndexOf(args, "--app") >= 0) Application.Run(new MainWindow(true));
-        else Application.Run(new InstallerWindow());
+        else Application.Run(new MainWindow(false));
       }
       // Runs after the mutex is released, so the launched program can take the mutex itself.
       if (updateMode) UpdateProgressWindow.StartAndMonitor(launch);

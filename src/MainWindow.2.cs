@@ -129,6 +129,10 @@ namespace CalraDex
             var card=new FlowLayoutPanel{Tag="card",AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.TopDown,WrapContents=false,BackColor=Color.White,Padding=new Padding(U(22),U(18),U(22),U(8)),Margin=new Padding(0,0,0,U(18))};
             card.Controls.Add(LabelOf(title,12,Brand.Ink,true));card.Controls.Add(LabelOf(text,10,Brand.Muted));content.Controls.Add(card);Fit();return card;
         }
+        FlowLayoutPanel CodeCard(string title,string code){
+            // The second label carries the code, drawn large so it is easy to compare with the web page.
+            var card=Card(title,code);var label=(Label)card.Controls[1];label.Font=DesktopFont(24,true);label.ForeColor=Brand.Ink;return card;
+        }
         void Compose(){
             SuspendLayout();
             desktopHeader=new Panel{Dock=DockStyle.Top,Width=ClientSize.Width,Height=U(96),BackColor=Brand.Canvas};
@@ -285,7 +289,7 @@ namespace CalraDex
         /// <summary>
         /// An exception thrown by CheckUpdates is not caught in this async void.
         /// </summary>
-        async void CheckUpdatesFromMenu(){await CheckUpdates(true,true);}
+        async void CheckUpdatesFromMenu(){await CheckUpdates(true);}
         void AboutDesktop(){
             Page("ABOUT GALSALIA","Galsalia","把 AI 用进真实业务。",false,0);
             Card("版本信息","桌面应用 "+Engine.AppVersion+"\r\n外贸标准技能 V"+Engine.SkillVersion+(Engine.AppVersion.Contains("preview")?"\r\n当前为预览测试版。":""));
@@ -305,7 +309,7 @@ namespace CalraDex
         }
         void InitializeUpdates(){
             // 14,400,000 ms is a check every 4 hours.
-            updateTimer.Interval=14400000;updateTimer.Tick+=async delegate{await CheckUpdates(false,false);};
+            updateTimer.Interval=14400000;updateTimer.Tick+=async delegate{await CheckUpdates(false);};
             FormClosing+=delegate(object sender,FormClosingEventArgs e){
                 // Let the close go ahead when another handler already cancelled it or an exit was
                 // allowed.
@@ -317,7 +321,7 @@ namespace CalraDex
                 e.Cancel=true;Hide();
             };
             Resize+=delegate{if(WindowState==FormWindowState.Minimized)Hide();};
-            Shown+=async delegate{await CheckUpdates(true,false);};
+            Shown+=async delegate{await CheckUpdates(false);};
         }
         void RestoreWindow(){
             Show();if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;

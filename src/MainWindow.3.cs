@@ -64,7 +64,7 @@ namespace CalraDex {
             automatic.Controls.Add(download);
             // Restarts only when an update is ready and the release is known. Otherwise the button
             // runs a user-started check.
-            Actions(updateReady ? "重启并更新  →" : "检查更新  →", async delegate { if (updateReady && pendingRelease != null) RestartUpdate(pendingRelease); else await CheckUpdates(true); }, "返回工作台", delegate { Home(); }, "仅安装官网签名校验通过的更新");
+            Actions(updateReady ? "重启并更新  →" : "检查更新  →", async delegate { if (updateReady && pendingRelease != null) UpdateAction(); else await CheckUpdates(true); }, "返回工作台", delegate { Home(); }, "仅安装官网签名校验通过的更新");
             // A check already in progress keeps the button disabled, so a second check cannot
             // start on top of it.
             if (checkingUpdate) primary.Enabled = false;

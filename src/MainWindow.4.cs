@@ -149,7 +149,7 @@ namespace CalraDex
             }
         }
 
-        private async Task DesktopAccountPage()
+        private async Task RestoreDesktopAccount()
         {
             desktopSession=DesktopAccount.Load();
             UpdateAccountFooter();

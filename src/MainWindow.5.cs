@@ -115,7 +115,7 @@ async System.Threading.Tasks.Task StartInstall() {
     busy = false;
     Page("INSTALLATION", "这一步尚未完成。", exception.Message, true, 1);
     if (WindowsIntegration.Installed()) Card("Galsalia 程序已保存", Engine.AppDir + "\r\n可从系统已安装的应用中找到卸载入口。");
-    Actions("返回检查  →", delegate { Render(); }, "关闭", delegate { Close(); });
+    Actions("返回检查  →", delegate { Setup(); }, "关闭", delegate { Close(); });
   }
 }
 
@@ -131,118 +131,20 @@ async void RefreshAccountAndUpdates() {
 
 async void StartBackgroundServices() {
   trayMenu = new ContextMenuStrip();
-  trayMenu.Items.Add("打开 Galsalia", null, OpenFromTray);
-  trayUpdate = new ToolStripMenuItem("版本与更新", null, ShowVersionsFromTray);
+  trayMenu.Items.Add("打开 Galsalia", null, ShowFromTray);
+  trayUpdate = new ToolStripMenuItem("版本与更新", null, WorkbenchFromTray);
   trayMenu.Items.Add(trayUpdate);
   trayMenu.Items.Add(new ToolStripSeparator());
   trayMenu.Items.Add("退出 Galsalia", null, ExitFromTray);
   trayIcon = new NotifyIcon { Icon = Icon, Text = "Galsalia", ContextMenuStrip = trayMenu, Visible = true };
-  trayIcon.DoubleClick += TrayIconDoubleClick;
-  trayIcon.MouseClick += TrayIconMouseClick;
+  trayIcon.DoubleClick += OpenRunning;
+  trayIcon.MouseClick += TrayDoubleClick;
   var confirmation = ApplicationUpdates.ConfirmStartup();
   // An empty confirmation leaves the current message in place.
   if (confirmation.Length > 0) updateMessage = confirmation;
   updateTimer.Start();
   await RestoreDesktopAccount();
   if (ApplicationUpdates.AutomaticDownloads) await CheckUpdates(false);
-}
-
-async System.Threading.Tasks.Task CheckUpdates(bool manual) {
-  if (manual) {
-    updateMessage = "正在检查最新版本…";
-    UpdateStatus();
-    if (PageLoaded("versions")) RenderVersions();
-  }
-  var result = await ApplicationUpdates.CheckAsync();
-  updateLatestDocument = result.Document;
-  updateLatestRelease = result.Release;
-  if (result.Success) {
-    if (result.UpdateAvailable) UnregisterInstalledSkillSnapshot();
-    updateMessage = result.UpdateAvailable ? "发现新版 Galsalia · " + result.DisplayVersion : "已经是最新版 · " + ApplicationUpdates.DisplayVersion();
-  } else updateMessage = "暂时无法检查更新";
-  UpdateStatus();
-  if (PageLoaded("versions")) RenderVersions();
-  if (manual && !result.Success) MessageBox.Show(this, result.Error, "Galsalia", MessageBoxButtons.OK, MessageBoxIcon.Information);
-  // A manual check only reports its result. Only an automatic check goes on to prepare the
-  // release.
-  if (manual || !result.UpdateAvailable) return;
-
-  var document = result.Document;
-  var release = result.Release;
-  updateCancellation = new System.Threading.CancellationTokenSource();
-  updateMessage = "已发现新版，正在后台准备安装";
-  UpdateStatus();
-  Engine.Log("正在准备 Galsalia " + release.latest + "，版本 " + release.build + "…");
-  string pending;
-  try {
-    pending = await System.Threading.Tasks.Task.Run(delegate {
-      return ApplicationUpdates.Prepare(document, release, delegate(int percent) {
-        if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(delegate {
-          updateMessage = "正在后台准备新版 · " + percent + "%";
-          UpdateStatus();
-        }));
-      }, updateCancellation.Token);
-    });
-  } catch (OperationCanceledException) {
-    updateMessage = "自动更新已取消";
-    UpdateStatus();
-    return;
-  } catch (Exception exception) {
-    updateMessage = "更新准备失败，原版本仍可使用";
-    UpdateStatus();
-    Engine.Log("自动更新准备失败：" + exception.Message);
-    if (PageLoaded("versions")) RenderVersions();
-    if (updateCancellation != null) {
-      updateCancellation.Dispose();
-      updateCancellation = null;
-    }
-    return;
-  }
-  // The form closed while the update was being prepared, so the prepared files are dropped.
-  if (IsDisposed) { ApplicationUpdates.DiscardPending(pending); return; }
-  // Automatic updates never interrupt an install or an open assistant window. The update is
-  // scheduled and the form closes instead.
-  if (!manual && busy) {
-    updateMessage = "新版已准备好，将在当前任务结束后重启";
-    UpdateStatus();
-    ApplicationUpdates.SchedulePendingInstall(pending);
-    exitRequested = true;
-    BeginInvoke(new Action(delegate { Close(); }));
-    return;
-  }
-  if (!manual && assistantWindow != null && assistantWindow.Visible) {
-    updateMessage = "新版已准备好，你退出当前对话后会自动重启";
-    UpdateStatus();
-    ApplicationUpdates.SchedulePendingInstall(pending);
-    exitRequested = true;
-    BeginInvoke(new Action(delegate { Close(); }));
-    return;
-  }
-  Action followup = null;
-  if (manual) followup = delegate { restartRequested = true; Close(); };
-  else {
-    // The handler keeps waiting until busy clears, then detaches itself. It installs only if the
-    // assistant window is hidden at that moment.
-    EventHandler idleHandler = null;
-    idleHandler = delegate(object sender, EventArgs idleArguments) {
-      if (busy) return;
-      Application.Idle -= idleHandler;
-      if (assistantWindow != null && assistantWindow.Visible) return;
-      exitRequested = true;
-      try { ApplicationUpdates.InstallPending(pending); }
-      catch (Exception exception) {
-        // On failure, the exit flag is cleared and the prepared files are discarded so the current
-        // version keeps running.
-        exitRequested = false;
-        ApplicationUpdates.DiscardPending(pending);
-        Engine.Log("自动安装失败：" + exception.Message);
-      }
-    };
-    Application.Idle += idleHandler;
-  }
-  GuideToInstallUpdate(pending, release, manual ? ApplicationUpdates.DocumentCompatibilityRequirement(document) : string.Empty, followup);
-  if (updateCancellation != null) updateCancellation.Dispose();
-  updateCancellation = null;
 }
     }
 }

@@ -56,7 +56,7 @@ namespace CalraDex
         ToolStripMenuItem trayUpdate;
         Icon unreadIcon;
         bool allowExit, checkingUpdate, updateReady, updatesPage;
-        AppRelease pendingRelease;
+        ApplicationRelease pendingRelease;
         string updateMessage = "打开终端时自动检查更新。";
         Label updateStatusLabel, accountFooterIdentity;
         LinkLabel accountFooterAction;
@@ -65,6 +65,7 @@ namespace CalraDex
         string productMessage = "";
         Label productProgress;
         bool workspacePageActive, workspaceReading, workspaceFilling;
+        bool workspaceRefreshing;
         string workspaceRoot = "";
         WorkspaceSnapshot workspaceSnapshot = new WorkspaceSnapshot();
         WorkspaceMonitor workspaceMonitor;
@@ -82,7 +83,7 @@ namespace CalraDex
         [DllImport("user32.dll")]
         static extern bool DestroyIcon(IntPtr icon);
 
-        async System.Threading.Tasks.Task RestoreDesktopAccount()
+        async System.Threading.Tasks.Task RestoreSavedAccount()
         {
             // Without a saved token there is nothing to restore, and the footer keeps its
             // signed-out text.
@@ -209,6 +210,7 @@ namespace CalraDex
                 reportingTimer.Interval = 120000;
                 reportingTimer.Tick += delegate { OperationalReporting.TrySync(true); };
                 Shown += delegate { OperationalReporting.TrySync(true); reportingTimer.Start(); };
+                Shown += delegate { StartBackgroundServices(); RunAutomaticSkillUpdate(); };
             }
             Shown += delegate { Fit(); };
             // These fonts are cached per size and shared by controls, so they are freed only when
@@ -267,11 +269,8 @@ namespace CalraDex
             // replace the progress page.
             if (busy) return;
             rotation.Stop();
-            // The installer dialog may write new state, so state is reloaded after it closes and
-            // before home is drawn.
-            using (InstallerWindow installer = new InstallerWindow(true)) installer.ShowDialog(this);
-            state = Engine.LoadState();
-            Home();
+            // The install page is drawn in place; LegacySetup reloads state itself.
+            LegacySetup();
         }
 
         void LegacySetup()
