@@ -138,7 +138,7 @@ namespace CalraDex
             desktopHeader=new Panel{Dock=DockStyle.Top,Width=ClientSize.Width,Height=U(96),BackColor=Brand.Canvas};
             desktopLogo=new PictureBox{Image=Brand.LoadLogo(),SizeMode=PictureBoxSizeMode.Zoom,Location=new Point(U(28),U(23)),Size=new Size(U(42),U(42))};
             // PictureBox does not dispose its Image, so it is freed together with the box.
-            desktopLogo.Disposed+=delegate{desktopLogo.Image.Dispose();};
+            var logo=desktopLogo.Image;desktopLogo.Disposed+=delegate{logo.Dispose();};
             desktopBrand=new Label{Text="Galsalia",Location=new Point(U(83),U(17)),Size=new Size(U(260),U(38)),Font=DesktopFont(19,true),TextAlign=ContentAlignment.MiddleLeft,ForeColor=Brand.Ink};
             desktopTagline=new Label{Text="衡川 · PRACTICAL AI",Location=new Point(U(84),U(55)),Size=new Size(U(270),U(22)),Font=DesktopFont(8),ForeColor=Brand.Muted};
             desktopHelp=new Button{Text="帮助与支持  ⌄",FlatStyle=FlatStyle.Flat,BackColor=Brand.Canvas,ForeColor=Brand.Ink,Font=DesktopFont(10),Size=new Size(U(156),U(42)),Anchor=AnchorStyles.Top|AnchorStyles.Right,Location=new Point(ClientSize.Width-U(184),U(26)),Cursor=Cursors.Hand};
