@@ -131,10 +131,11 @@ namespace CalraDex {
       // and is ignored.
       if (wait >= 0 && wait + 1 < args.Length && int.TryParse(args[wait + 1], out waitPid)) {
         try {
-          using (Process old = Process.GetProcessById(waitPid))
-            if (!old.WaitForExit(15000)) return;
+          // Polled, as Mono's WaitForExit returns at once for a process this one did not start.
+          using (Process old = Process.GetProcessById(waitPid)) { for (int i = 0; i < 150 && !old.HasExited; i++) Thread.Sleep(100); if (!old.HasExited) return; }
         } catch (ArgumentException) { }
       }
+      if (WindowsIntegration.ActAsUninstaller()) return;
       string launch = "";
       bool updateMode = Array.IndexOf(args, "--apply-update") >= 0;
       bool created;

@@ -309,7 +309,7 @@ namespace CalraDex
         }
         void InitializeUpdates(){
             // 14,400,000 ms is a check every 4 hours.
-            updateTimer.Interval=14400000;updateTimer.Tick+=async delegate{await CheckUpdates(false);};
+            updateTimer.Interval=14400000;updateTimer.Tick+=async delegate{if(ApplicationUpdates.AutomaticDownloads)await CheckUpdates(false);};
             FormClosing+=delegate(object sender,FormClosingEventArgs e){
                 // Let the close go ahead when another handler already cancelled it or an exit was
                 // allowed.
@@ -321,7 +321,7 @@ namespace CalraDex
                 e.Cancel=true;Hide();
             };
             Resize+=delegate{if(WindowState==FormWindowState.Minimized)Hide();};
-            Shown+=async delegate{await CheckUpdates(false);};
+            Shown+=async delegate{if(ApplicationUpdates.AutomaticDownloads)await CheckUpdates(false);};
         }
         void RestoreWindow(){
             Show();if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;

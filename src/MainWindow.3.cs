@@ -248,12 +248,12 @@ namespace CalraDex {
             changesPage.Controls.Add(workspaceChangeList); changesPage.Controls.Add(changeSummary);
             // An unreadable reminders file leaves an empty list and puts the error in the summary,
             // so the rest of the page still renders.
-            try { workspaceReminders = WorkspaceFiles.ReadReminders(folder); } catch (Exception error) { workspaceReminders=new List<WorkspaceReminder>(); workspaceReminderSummary.Text=error.Message; }
-            FillWorkspaceReminders(); FillWorkspaceChanges();
+            try { workspaceReminders = WorkspaceFiles.ReadReminders(folder); FillWorkspaceReminders(); } catch (Exception error) { workspaceReminders=new List<WorkspaceReminder>(); workspaceReminderSummary.Text=error.Message; }
+            FillWorkspaceChanges();
             Actions("开始使用  →", async delegate { await BeginUsing(); }, "打开工作区", delegate { Open(workspaceRoot); }, "文件与提醒保存在本机");
             // Lays out the page first, then loads files in the background. The summary keeps
             // showing "正在读取本地资料…" until the load finishes.
-            Fit(); RefreshWorkspaceAsync();
+            Fit(); RefreshWorkspaceView();
         }
     }
 }

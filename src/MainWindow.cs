@@ -143,7 +143,7 @@ namespace CalraDex
                 CodeCard("请确认以下连接码", ticket.UserCode);
                 Open(ticket.VerificationUrl);
                 footerHint.Text = "请在浏览器中确认连接码；官网不会索取完整密码或电子邮箱验证码。";
-                (bool approved, string message) = await System.Threading.Tasks.Task.Run(delegate { return AccountClient.Poll(ticket, started.ClientNonce, System.Threading.CancellationToken.None); });
+                (bool approved, string message) = await System.Threading.Tasks.Task.Run(delegate { return AccountClient.Poll(ticket, started.ClientNonce, accountLinkCancellation.Token); });
                 // Poll can outlive the window, so the form must still have a live handle before it
                 // is updated.
                 if (accountLinkCancellation.Token.IsCancellationRequested || !IsHandleCreated || IsDisposed) return;
@@ -405,7 +405,7 @@ namespace CalraDex
                 ok = true;
             }
             catch (Exception ex) { error = ex.Message; }
-            if (ok) state = Engine.LoadState();
+            busy = false; if (ok) state = Engine.LoadState();
             // On success error is always empty, so the product branch here gives the full-ready
             // text.
             Page(ok ? "READY / 03" : "NEEDS ATTENTION", ok ? "Galsalia 已安装。" : "安装还未完成。", ok ? (appMode ? "已安装，正在继续。" : wantsProduct && string.IsNullOrEmpty(error) ? "桌面入口、技能文件和完整工作区已准备好。下一步，在助手中开始使用。" : wantsProduct ? "桌面应用已可用。工作台的完整允许性检查未通过，可稍后从应用内继续部署。" : "桌面应用已准备好，今后从 Galsalia 继续部署和使用产品。") : error, true, 2);
@@ -430,8 +430,8 @@ namespace CalraDex
                     footerHint.Text = "应用已安装。";
                     // The footer buttons are rewired in place rather than through Actions, so the
                     // install page's agreement row stays hidden.
-                    primaryAction = delegate { FinishOpen(); }; primary.Text = "完成并打开  →"; primary.Enabled = true; back.Visible = true; back.Enabled = true;
-                    backAction = delegate { Process.Start("explorer.exe", "/select,\"" + Engine.AppDir + "\""); };
+                    primary.Click -= primaryAction; primaryAction = delegate { FinishOpen(); }; primary.Click += primaryAction; primary.Text = "完成并打开  →"; primary.Enabled = true; back.Visible = true; back.Enabled = true;
+                    back.Click -= backAction; backAction = delegate { Process.Start("explorer.exe", "/select,\"" + Engine.AppDir + "\""); }; back.Click += backAction; back.Text = "程序位置";
                     NotifyInstalled();
                 }
             }

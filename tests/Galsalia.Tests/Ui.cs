@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -38,6 +39,10 @@ namespace CalraDex.Tests {
       return window;
     }
     internal static void Close(Form window) { Run(delegate { window.Dispose(); }); }
+    /// <summary>A private field of the window (the tray icon and menus have no control to find).</summary>
+    internal static T Field<T>(object owner, string name) { return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
+    /// <summary>Follows a link label as a click would (LinkLabel has no PerformClick).</summary>
+    internal static void ClickLink(LinkLabel link) { Run(delegate { typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) }); }); }
   }
 
   /// <summary>The run's HOME is a throwaway folder (test.sh makes it); each test starts from an empty one.</summary>

@@ -1,11 +1,9 @@
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
 namespace CalraDex.Tests {
   public class WindowTests {
-    static T Field<T>(MainWindow window, string name) { return (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window); }
 
     [Fact]
     public void InstallerOpensOnItsWelcomePage() {
@@ -27,7 +25,7 @@ namespace CalraDex.Tests {
       TestHome.Clean();
       MainWindow window = Ui.Open(true);
       try {
-        Ui.WaitFor(() => Field<NotifyIcon>(window, "trayIcon") != null, "the tray icon");
+        Ui.WaitFor(() => Ui.Field<NotifyIcon>(window, "trayIcon") != null, "the tray icon");
         Ui.Run(delegate {
           Assert.Equal("Galsalia", window.Text);
           Assert.True(Ui.Shows(window, "我的工作台。"));
@@ -35,12 +33,12 @@ namespace CalraDex.Tests {
           Assert.NotNull(Ui.Find<Button>(window, "帮助与支持"));
           Assert.True(Ui.Shows(window, "未登录"));
           Assert.NotNull(Ui.Find<LinkLabel>(window, "注册 / 登录"));
-          Assert.True(Field<NotifyIcon>(window, "trayIcon").Visible);
+          Assert.True(Ui.Field<NotifyIcon>(window, "trayIcon").Visible);
           window.Close();
         });
         Ui.WaitFor(() => !window.Visible, "the window to hide");
         Assert.False(Ui.Run(() => window.IsDisposed));
-        Ui.Run(delegate { Field<ContextMenuStrip>(window, "trayMenu").Items.Cast<ToolStripItem>().First(i => i.Text == "打开 Galsalia").PerformClick(); });
+        Ui.Run(delegate { Ui.Field<ContextMenuStrip>(window, "trayMenu").Items.Cast<ToolStripItem>().First(i => i.Text == "打开 Galsalia").PerformClick(); });
         Ui.WaitFor(() => window.Visible, "the window to come back");
       } finally { Ui.Close(window); }
     }
