@@ -52,7 +52,7 @@ namespace CalraDex.Tests {
       Ui.Click(w, "退出并卸载");
       Ui.WaitFor(() => w.IsDisposed, "the app to exit");
       // The started uninstaller waits for this (test) process, so it is stopped; the removal is run as the uninstall entry runs it.
-      Process.Start("pkill", "-f " + WindowsIntegration.Uninstaller).WaitForExit();
+      Assistant.Stop(WindowsIntegration.Uninstaller);
       using (Process uninstall = Process.Start(new ProcessStartInfo(WindowsIntegration.Uninstaller) { UseShellExecute = false })) Assert.True(uninstall.WaitForExit(60000));
       Assert.False(Directory.Exists(Engine.AppDir) || File.Exists(Desktop) || File.Exists(WindowsIntegration.Uninstaller));
       Assert.Null(Registry.CurrentUser.OpenSubKey(Key));
