@@ -26,7 +26,6 @@ namespace CalraDex {
     static string AppliedFile { get { return Path.Combine(Engine.DataDir, "release.json"); } }
     // Present from the update window's copy until the updated program's first start.
     static string UnconfirmedFile { get { return Path.Combine(Engine.DataDir, "update-unconfirmed"); } }
-    static string ProgramFile { get { return Path.GetFileName(typeof(ApplicationUpdates).Assembly.Location); } }
 
     /// <summary>The signed manifest document, or null when the service has no release published (404).</summary>
     internal static string ReadManifest() {
@@ -79,7 +78,7 @@ namespace CalraDex {
     /// <summary>Starts the pending copy of the program, which waits for this process to exit and then copies itself over the program root.</summary>
     internal static void Launch(ApplicationRelease release) {
       // The copy runs from the pending folder, so none of the files it replaces is in use.
-      string exe = Path.Combine(PendingDir, ProgramFile);
+      string exe = Path.Combine(PendingDir, WindowsIntegration.ExeName);
       ApplicationRelease prepared = Read(PreparedFile);
       if (prepared == null || prepared.Sha256 != release.Sha256 || !File.Exists(exe)) throw new FileNotFoundException("新版 " + release.Version + " 尚未准备好，请重新检查更新。");
       string arguments = "--wait-for-pid " + Process.GetCurrentProcess().Id + " --apply-update \"" + PendingDir + "\"";
@@ -106,7 +105,7 @@ namespace CalraDex {
       File.WriteAllText(UnconfirmedFile, "");
     }
 
-    internal static string ProgramIn(string folder) { return Path.Combine(folder, ProgramFile); }
+    internal static string ProgramIn(string folder) { return Path.Combine(folder, WindowsIntegration.ExeName); }
 
     static void Discard() { if (File.Exists(PreparedFile)) File.Delete(PreparedFile); if (Directory.Exists(PendingDir)) Directory.Delete(PendingDir, true); }
 

@@ -49,13 +49,10 @@ namespace CalraDex {
     internal static string Verifier() {
       byte[] random = new byte[32];
       using (var generator = RandomNumberGenerator.Create()) generator.GetBytes(random);
-      return Hex(random);
+      return BitConverter.ToString(random).Replace("-", "").ToLowerInvariant();
     }
-    static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant(); }
     internal static DesktopLink Start(string verifier) {
-      string challenge;
-      using (var sha = SHA256.Create()) challenge = Hex(sha.ComputeHash(Engine.Utf8.GetBytes(verifier)));
-      DesktopLink link = Request<DesktopLink>("/api/desktop/start", new { challenge }, null);
+      DesktopLink link = Request<DesktopLink>("/api/desktop/start", new { challenge = Engine.Hash(Engine.Utf8.GetBytes(verifier)) }, null);
       link.verifier = verifier;
       return link;
     }

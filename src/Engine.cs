@@ -191,13 +191,13 @@ namespace CalraDex {
         foreach (string file in Directory.GetFiles(target, "*", SearchOption.AllDirectories)) files[file.Substring(target.Length + 1).Replace(Path.DirectorySeparatorChar, '/')] = Hash(File.ReadAllBytes(file));
       return files;
     }
-    static string Hash(byte[] data) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
+    internal static string Hash(byte[] data) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
     static void Write(string root, string relative, byte[] data) {
       string path = Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
       Directory.CreateDirectory(Path.GetDirectoryName(path));
       File.WriteAllBytes(path, data);
     }
-    static void CopyFolder(string from, string to) {
+    internal static void CopyFolder(string from, string to) {
       Directory.CreateDirectory(to);
       foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
       // A destination inside the source (the program run from a parent of AppDir) is not copied into itself.

@@ -168,7 +168,7 @@ namespace CalraDex {
       if (!ProgramFilesAccess.IsRoot(args[1])) return true;
       string mark = Path.Combine(args[1], Pending);
       Directory.CreateDirectory(args[1]); File.WriteAllText(mark, Engine.AppVersion);
-      foreach (string file in Directory.GetFiles(Path.GetDirectoryName(typeof(ProgramFilesDeployment).Assembly.Location))) File.Copy(file, Path.Combine(args[1], Path.GetFileName(file)), true);
+      Engine.CopyFolder(Path.GetDirectoryName(typeof(ProgramFilesDeployment).Assembly.Location), args[1]);
       File.Delete(mark);
       return true;
     }
