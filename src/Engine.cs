@@ -116,13 +116,13 @@ namespace CalraDex {
       return detection;
     }
 
-    /// <summary>Copies the running program's folder into AppDir, unless it already runs from there.</summary>
+    /// <summary>Copies the running program's own files into AppDir, unless it already runs from there.</summary>
     internal static void PrepareApplication(IProgress<InstallProgress> progress) {
       string running = Path.GetDirectoryName(typeof(Engine).Assembly.Location);
       if (!SamePath(running, AppDir)) {
         progress.Report(new InstallProgress { Percent = 5, Detail = "正在复制应用文件…" });
         // A Program Files root is written by the elevated worker; any other folder by this process.
-        if (ProgramFilesAccess.IsRoot(AppDir)) ProgramFilesDeployment.Deploy(AppDir); else CopyFolder(running, AppDir);
+        if (ProgramFilesAccess.IsRoot(AppDir)) ProgramFilesDeployment.Deploy(AppDir); else CopyProgram(running, AppDir);
       }
       progress.Report(new InstallProgress { Percent = 40, Detail = "应用文件已就绪。" });
     }
@@ -202,6 +202,14 @@ namespace CalraDex {
       foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
       // A destination inside the source (the program run from a parent of AppDir) is not copied into itself.
       foreach (string dir in Directory.GetDirectories(from)) if (!SamePath(dir, to)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+    }
+    /// <summary>Copies the program file, the files named after it (its .config) and the user32 stand-in beside it; nothing else of the folder it runs from.</summary>
+    internal static void CopyProgram(string from, string to) {
+      Directory.CreateDirectory(to);
+      foreach (string file in Directory.GetFiles(from)) {
+        string name = Path.GetFileName(file);
+        if (name.StartsWith(WindowsIntegration.ExeName, StringComparison.OrdinalIgnoreCase) || name == "libuser32.so") File.Copy(file, Path.Combine(to, name), true);
+      }
     }
   }
   internal sealed class InstallProgress { public int Percent; public string Detail = ""; }

@@ -39,6 +39,7 @@ namespace CalraDex {
       if (busy) return;
       busy = true;
       productMessage = "正在安装技能，请稍等…";
+      string installing = productMessage, hint = footerHint != null ? footerHint.Text : "";
       if (productProgress != null && !productProgress.IsDisposed) productProgress.Text = productMessage;
       if (footerHint != null) footerHint.Text = productMessage;
       if (primary != null) primary.Enabled = false;
@@ -52,7 +53,7 @@ namespace CalraDex {
       } catch (Exception x) {
         productMessage = "本次安装尚未完成：" + x.Message;
         if (!automatic && !IsDisposed) MessageBox.Show(this, productMessage, "Galsalia", MessageBoxButtons.OK, MessageBoxIcon.Information);
-      } finally { busy = false; if (!IsDisposed) { if (primary != null && !primary.IsDisposed) primary.Enabled = true; if (productPage) ProductCenter(); } }
+      } finally { busy = false; if (!IsDisposed) { if (primary != null && !primary.IsDisposed) primary.Enabled = true; if (footerHint != null && footerHint.Text == installing) footerHint.Text = hint; if (productPage) ProductCenter(); } }
     }
 
     private async Task TryAutomaticSkillUpdate() {

@@ -207,7 +207,7 @@ namespace CalraDex
             if(backAction!=null)back.Click-=backAction;
             primaryAction=action;backAction=prior;
             if(action!=null)primary.Click+=action;if(prior!=null)back.Click+=prior;
-            primary.Text=text;primary.Enabled=true;back.Text=previous;back.Visible=prior!=null;footerHint.Text=hint;
+            primary.Text=text;primary.Enabled=back.Enabled=true;back.Text=previous;back.Visible=prior!=null;footerHint.Text=hint;
             // The footer grows from 96 to 128 to hold the 35-high agreement row. Enter triggers
             // primary.
             agreementRow.Visible=licence;footer.Height=U(licence?128:96);AcceptButton=primary;

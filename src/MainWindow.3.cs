@@ -230,11 +230,11 @@ namespace CalraDex {
             workspaceReminderList.ItemChecked += delegate(object sender, ItemCheckedEventArgs e) {
                 // Rows without a Tag, or changes made while the list is being filled, are not user
                 // toggles and must not write the reminders file.
-                if (workspaceFilling || e.Item.Tag == null) return; WorkspaceReminder item = workspaceReminders.FirstOrDefault(delegate(WorkspaceReminder x) { return x.Id == (string)e.Item.Tag; }); if (item == null) return;
-                // If saving fails, the in-memory reminder and the checkbox both go back to the old
-                // value. workspaceFilling stops the reset from running this handler again and
-                // saving a second time.
-                bool oldValue = item.Done; try { item.Done = e.Item.Checked; WorkspaceFiles.SaveReminders(workspaceRoot, workspaceReminders); RefreshReminderSummary(); } catch (Exception error) { item.Done = oldValue; workspaceFilling = true; e.Item.Checked = oldValue; workspaceFilling = false; MessageBox.Show(this, error.Message, "Galsalia"); }
+                if (workspaceFilling || e.Item.Tag == null) return;
+                // The file is read again before the tick is saved, as adding does, so follow-ups
+                // written there meanwhile stay. If reading or saving fails, the checkbox goes back;
+                // workspaceFilling stops the reset from running this handler again and saving a second time.
+                bool done = e.Item.Checked; try { List<WorkspaceReminder> all = WorkspaceFiles.ReadReminders(workspaceRoot); WorkspaceReminder item = all.FirstOrDefault(delegate(WorkspaceReminder x) { return x.Id == (string)e.Item.Tag; }); if (item != null) { item.Done = done; WorkspaceFiles.SaveReminders(workspaceRoot, all); } workspaceReminders = all; FillWorkspaceReminders(); } catch (Exception error) { workspaceFilling = true; e.Item.Checked = !done; workspaceFilling = false; MessageBox.Show(this, error.Message, "Galsalia"); }
             };
             Panel reminderBar = new Panel { Dock=DockStyle.Top, Height=U(44) };
             BrandButton add = ButtonOf("新增跟进", delegate { AddWorkspaceReminder(); }, false); add.MinimumSize=new Size(U(115), U(34)); add.Size=new Size(U(115), U(34)); add.Dock=DockStyle.Left; reminderBar.Controls.Add(add);

@@ -126,10 +126,10 @@ namespace CalraDex
             // finally block resets the field, so a later attempt can run.
             if (accountLinkCancellation != null) return; accountLinkCancellation = new System.Threading.CancellationTokenSource();
             Page("YOUR ACCOUNT", "连接官网账号。", "在官网完成安全验证并确认连接码后，这台电脑会获得有效期内的安全访问令牌。这里不保存邮箱验证码。", false, 0);
-            // Both the cancel and back actions only signal the token. The pending awaits still
-            // finish, and each checks the token before touching the page.
+            // Cancel signals the token and draws the account page again; back signals it and goes
+            // home. The pending awaits still finish, and each checks the token before touching the page.
             accountPage = true; var stop = new EventHandler(delegate { if (accountLinkCancellation != null) accountLinkCancellation.Cancel(); });
-            Actions("取消连接", stop, "返回工作台", (EventHandler)delegate { stop(null, EventArgs.Empty); Home(); });
+            Actions("取消连接", CancelAccountLink, "返回工作台", (EventHandler)delegate { stop(null, EventArgs.Empty); Home(); });
             try
             {
                 // The same nonce must reach both Start and Poll, so it travels with the ticket in
@@ -277,7 +277,7 @@ namespace CalraDex
         {
             if (busy) return;
             state = Engine.LoadState();
-            assessment = null; approveReplacement = null; agree.Checked = false;
+            assessment = null; approveReplacement = null; agree.Checked = false; agree.Enabled = true;
             Page("INSTALLATION / 02", "准备好，开始安装。", "先安装桌面应用，再把技能和完整工作区准备到位。", true, 1);
             Card("应用安装位置", Engine.AppDir + "\r\n安装后可删除下载的安装包。从桌面或开始菜单打开 Galsalia。");
             FlowLayoutPanel assistant = Card("助手与工作台", "正在检测 WorkBuddy…");
@@ -397,9 +397,9 @@ namespace CalraDex
             bool ok = false; string error = ""; List<string> warnings = null; Detection freshDetection = null;
             try
             {
-                // Prepare is called directly on the calling thread, while the app-only path runs
-                // on a worker.
-                if (wantsProduct) freshDetection = Engine.Prepare(workspace, reporter, confirmReplacement);
+                // Both paths run on a worker, so this page is drawn meanwhile; the reporter posts
+                // progress back to this thread.
+                if (wantsProduct) freshDetection = await System.Threading.Tasks.Task.Run(delegate { return Engine.Prepare(workspace, reporter, confirmReplacement); });
                 else await System.Threading.Tasks.Task.Run(delegate { Engine.PrepareApplication(reporter); });
                 warnings = await System.Threading.Tasks.Task.Run(delegate { return WindowsIntegration.EnsureWindows(reporter); });
                 ok = true;

@@ -162,13 +162,13 @@ namespace CalraDex {
       }
     }
 
-    /// <summary>Handles "--program-files-worker ROOT": copies this program's folder into ROOT when it is a Program Files root.</summary>
+    /// <summary>Handles "--program-files-worker ROOT": copies this program's files into ROOT when it is a Program Files root.</summary>
     internal static bool HandleWorker(string[] args) {
       if (args.Length != 2 || args[0] != Worker) return false;
       if (!ProgramFilesAccess.IsRoot(args[1])) return true;
       string mark = Path.Combine(args[1], Pending);
       Directory.CreateDirectory(args[1]); File.WriteAllText(mark, Engine.AppVersion);
-      Engine.CopyFolder(Path.GetDirectoryName(typeof(ProgramFilesDeployment).Assembly.Location), args[1]);
+      Engine.CopyProgram(Path.GetDirectoryName(typeof(ProgramFilesDeployment).Assembly.Location), args[1]);
       File.Delete(mark);
       return true;
     }

@@ -57,6 +57,7 @@ namespace CalraDex.Tests {
           Thread.Sleep(3000);
           Assert.Null(DesktopAccount.Load());
           Assert.False(Ui.Run(() => Ui.Shows(window, "未完成连接") || Ui.Shows(window, "已连接官网账号")));
+          Assert.Equal(stop == "取消连接", Ui.Run(() => Ui.Find<Button>(window, "注册 / 登录") != null));
         }
         Footer(window);
         Ui.Click(window, "注册 / 登录");

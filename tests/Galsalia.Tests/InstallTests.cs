@@ -30,7 +30,7 @@ namespace CalraDex.Tests {
       return found.Length;
     }
     static string Command(string pid) { try { return File.ReadAllText("/proc/" + pid + "/cmdline").Replace('\0', ' '); } catch (Exception) { return ""; } }
-    internal static void Agree(Form w) { Ui.Run(() => Ui.Find<CheckBox>(w, "我已阅读并同意使用许可").Checked = true); }
+    internal static void Agree(Form w) { Ui.Run(() => { CheckBox box = Ui.Find<CheckBox>(w, "我已阅读并同意使用许可"); Assert.True(box.Enabled); box.Checked = true; }); }
   }
 
   public class InstallTests {
@@ -44,7 +44,10 @@ namespace CalraDex.Tests {
       Assistant.Agree(w);
       Assert.False(Ui.Run(() => Ui.Find<Button>(w, "备份并安装").Enabled));
       Ui.Run(() => Ui.Find<CheckBox>(w, "我同意完整备份").Checked = true);
+      File.WriteAllBytes(Path.Combine(Assistant.Skill, "large.bin"), new byte[16 << 20]);
       Ui.Click(w, "备份并安装");
+      // The install runs on a worker: the click returns while it still reads the large file.
+      Assert.True(Engine.LoadState() == null && Ui.Shows(w, "INSTALLING"));
       Ui.WaitFor(() => Ui.Shows(w, "READY / 03"), "the ready page", 60000);
       LocalState state = Engine.LoadState();
       Assert.True(Ui.Shows(w, state.Workspace) && Ui.Shows(w, Engine.AppDir));
@@ -62,10 +65,19 @@ namespace CalraDex.Tests {
       try {
         Ui.Click(w, "下一步");
         Assert.True(Ui.Shows(w, "未找到 WorkBuddy") && Ui.Run(() => { CheckBox box = Ui.Find<CheckBox>(w, "同时部署"); return !box.Checked && !box.Enabled; }));
+        // A file where the program folder goes fails the install; the retry starts over.
+        Directory.CreateDirectory(Path.GetDirectoryName(Engine.AppDir)); File.WriteAllText(Engine.AppDir, "");
+        Assistant.Agree(w);
+        Ui.Click(w, "安装 Galsalia");
+        Ui.WaitFor(() => Ui.Shows(w, "NEEDS ATTENTION"), "the failure", 60000);
+        File.Delete(Engine.AppDir);
+        Ui.Click(w, "重试安装");
         Assistant.Agree(w);
         Ui.Click(w, "安装 Galsalia");
         Ui.WaitFor(() => Ui.Shows(w, "READY / 03"), "the ready page", 60000);
         Assert.True(File.Exists(WindowsIntegration.AppExe) && Engine.LoadState() == null && !Directory.Exists(Assistant.Skill));
+        // Only the program's own files, not the rest of the folder it ran from.
+        Assert.Empty(Directory.GetFileSystemEntries(Engine.AppDir).Select(Path.GetFileName).Except(new[] { WindowsIntegration.ExeName, WindowsIntegration.ExeName + ".config", "libuser32.so" }));
       } finally { Ui.Close(w); }
     }
 
@@ -84,6 +96,7 @@ namespace CalraDex.Tests {
         Ui.WaitFor(() => Ui.Shows(w, "已安装，正在继续。"), "the ready page", 60000);
         Ui.Click(w, "开始使用");
         Assert.True(Ui.Shows(w, "YOUR WORKSPACE") && !Ui.Shows(w, "先准备你的工作区") && File.Exists(Assistant.Manifest));
+        Assert.True(Ui.Run(() => Ui.Find<Button>(w, "打开工作区").Enabled));
       } finally { Ui.Close(w); }
     }
 

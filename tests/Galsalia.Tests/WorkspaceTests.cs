@@ -55,9 +55,12 @@ namespace CalraDex.Tests {
         ListView list = List(w, "跟进事项");
         Ui.WaitFor(() => list.Items.Count == 1 && Ui.Shows(w, "1 项到期跟进") && Ui.Shows(w, "1 项待跟进"), "the follow-up");
         Assert.Equal(unchecked((int)0xFF9F502D), Ui.Run(() => list.Items[0].ForeColor.ToArgb()));
+        // One written by the assistant meanwhile survives the tick.
+        File.WriteAllText(Path.Combine(root, "跟进提醒.json"), File.ReadAllText(Path.Combine(root, "跟进提醒.json")).Replace("}]", "},{\"Id\":\"a\",\"Title\":\"助手\",\"Due\":\"2099-01-01\"}]"));
         Ui.Run(() => list.Items[0].Checked = true);
+        Ui.WaitFor(() => list.Items.Count == 2, "both listed");
         Ui.Close(w); w = Ui.Open(true); Tab(w, 1); list = List(w, "跟进事项");
-        Ui.WaitFor(() => list.Items.Count == 1 && list.Items[0].Checked && Ui.Shows(w, "0 项待跟进"), "it still done");
+        Ui.WaitFor(() => list.Items.Count == 2 && list.Items[1].Checked && Ui.Shows(w, "1 项待跟进"), "it still done");
       } finally { Ui.Close(w); }
     }
 
