@@ -200,8 +200,7 @@ namespace CalraDex {
     internal static void CopyFolder(string from, string to) {
       Directory.CreateDirectory(to);
       foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
-      // A destination inside the source (the program run from a parent of AppDir) is not copied into itself.
-      foreach (string dir in Directory.GetDirectories(from)) if (!SamePath(dir, to)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
+      foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
     }
     /// <summary>Copies the program file, the files named after it (its .config) and the user32 stand-in beside it; nothing else of the folder it runs from.</summary>
     internal static void CopyProgram(string from, string to) {
