@@ -199,7 +199,8 @@ namespace CalraDex
             if (culture.Count == 0) culture.Add("让 AI 应用走进每个人的真实工作。");
             Compose();
             // While an install is running, a user close only hides the window so the work can
-            // finish. Closes for other reasons, or a Close() from code, go ahead.
+            // finish; in installer mode the close then goes ahead once the install has ended.
+            // Closes for other reasons, or a Close() from code, go ahead.
             FormClosing += delegate(object s, FormClosingEventArgs e) { if (busy && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
             // This releases the timers, tray notice and update resources only once the form has
             // really closed, not when it is just hidden.
@@ -437,7 +438,8 @@ namespace CalraDex
             }
             else
             {
-                Actions("重试安装", (EventHandler)delegate { Setup(); }, "保留当前页面", (EventHandler)delegate { progressLabel.Text = "请复制错误信息后联系 " + GalsaliaAi.Support; });
+                Actions("重试安装", (EventHandler)delegate { Setup(); }, "保留当前页面", (EventHandler)delegate { footerHint.Text = "请复制错误信息后联系 " + GalsaliaAi.Support; });
+                if (!appMode && !Visible) Close();
             }
         }
 
@@ -476,8 +478,8 @@ namespace CalraDex
                 installNotice.ShowBalloonTip(6500);
                 noticeTimer = new Timer { Interval = 8500 };
                 // The balloon shows for 6.5 seconds and the icon is removed at 8.5 seconds, so the
-                // tip is not cut off.
-                noticeTimer.Tick += delegate { installNotice.Dispose(); noticeTimer.Stop(); };
+                // tip is not cut off; an installer closed during the install then closes.
+                noticeTimer.Tick += delegate { installNotice.Dispose(); noticeTimer.Stop(); if (!appMode && !Visible) Close(); };
                 noticeTimer.Start();
             }
             catch { }

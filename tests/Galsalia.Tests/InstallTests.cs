@@ -73,8 +73,9 @@ namespace CalraDex.Tests {
         File.Delete(Engine.AppDir);
         Ui.Click(w, "重试安装");
         Assistant.Agree(w);
-        Ui.Click(w, "安装 Galsalia");
-        Ui.WaitFor(() => Ui.Shows(w, "READY / 03"), "the ready page", 60000);
+        // A user close during the install only hides the window; the installer closes once the install has ended and its notice shown.
+        Ui.Run(delegate { Ui.Find<Button>(w, "安装 Galsalia").PerformClick(); w.Close(); Assert.False(w.Visible); });
+        Ui.WaitFor(() => w.IsDisposed, "the installer to close", 60000);
         Assert.True(File.Exists(WindowsIntegration.AppExe) && Engine.LoadState() == null && !Directory.Exists(Assistant.Skill));
         // Only the program's own files, not the rest of the folder it ran from.
         Assert.Empty(Directory.GetFileSystemEntries(Engine.AppDir).Select(Path.GetFileName).Except(new[] { WindowsIntegration.ExeName, WindowsIntegration.ExeName + ".config", "libuser32.so" }));
