@@ -60,7 +60,10 @@ namespace CalraDex {
             else { string[] notes = ApplicationUpdates.LastReleaseNotes(); if (notes.Length > 0) Card("当前版本更新内容", "• " + string.Join("\r\n• ", notes)); }
             FlowLayoutPanel automatic = Card("按你的节奏更新", "关闭窗口或最小化时保留在右下角，不弹出推广通知；右键选择“退出 Galsalia”后停止后台检查。不会自动重启或中断工作。");
             CheckBox download = new CheckBox { Text="运行期间自动检查并在后台准备更新", Checked=ApplicationUpdates.AutomaticDownloads, AutoSize=true, Margin=new Padding(0,0,0,U(12)) };
-            download.CheckedChanged += delegate { try { ApplicationUpdates.AutomaticDownloads = download.Checked; } catch (Exception error) { MessageBox.Show(this, error.Message, "Galsalia"); } };
+            // A setting that could not be saved puts the box back, so it shows what is stored;
+            // reverting stops that reset from saving again.
+            bool reverting = false;
+            download.CheckedChanged += delegate { if (reverting) return; try { ApplicationUpdates.AutomaticDownloads = download.Checked; } catch (Exception error) { reverting = true; download.Checked = !download.Checked; reverting = false; MessageBox.Show(this, error.Message, "Galsalia"); } };
             automatic.Controls.Add(download);
             // Restarts only when an update is ready and the release is known. Otherwise the button
             // runs a user-started check.

@@ -56,10 +56,11 @@ namespace CalraDex
             if (workspaceMonitor==null || workspaceRefreshing) return;
             workspaceRefreshing=true;
             // The scan runs off the UI thread. Its result is applied only if a monitor still
-            // exists when it finishes, and Dirty is cleared only after the snapshot has been
-            // swapped in.
-            try{ WorkspaceSnapshot snapshot=await Task.Run(()=>WorkspaceFiles.Scan(workspaceRoot)); if (workspaceMonitor!=null) { workspaceSnapshot=snapshot; workspaceMonitor.Dirty=false; FillWorkspaceFiles(); UpdateWorkspaceSummary(); PreviewWorkspaceSelection(); } }
-            catch (Exception error) { if (workspaceSummary!=null && !workspaceSummary.IsDisposed) workspaceSummary.Text="无法读取 "+workspaceRoot+"："+error.Message; }
+            // exists for the root it read when it finishes, and Dirty is cleared only after the
+            // snapshot has been swapped in.
+            string root=workspaceRoot;
+            try{ WorkspaceSnapshot snapshot=await Task.Run(()=>WorkspaceFiles.Scan(root)); if (workspaceMonitor!=null && root==workspaceRoot) { workspaceSnapshot=snapshot; workspaceMonitor.Dirty=false; FillWorkspaceFiles(); UpdateWorkspaceSummary(); PreviewWorkspaceSelection(); } }
+            catch (Exception error) { if (root==workspaceRoot && workspaceSummary!=null && !workspaceSummary.IsDisposed) workspaceSummary.Text="无法读取 "+root+"："+error.Message; }
             finally { workspaceRefreshing=false; }
         }
         private void UpdateWorkspaceSummary()

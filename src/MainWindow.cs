@@ -89,6 +89,9 @@ namespace CalraDex
             // signed-out text.
             if (desktopSession == null || string.IsNullOrEmpty(desktopSession.token)) return;
             (bool restored, string message) = await System.Threading.Tasks.Task.Run(delegate { return AccountClient.RestoreAsync(desktopSession, state, System.Threading.CancellationToken.None); });
+            // A refused token has cleared the saved session, so this computer is signed out; any
+            // other failure keeps the session and marks the account as offline.
+            if (restored) desktopAccountOffline = false; else if (AccountClient.Load() == null) desktopSession = null; else desktopAccountOffline = true;
             // Restore runs on a worker, so the form may be gone by the time it returns. If the
             // account page is showing, it is redrawn instead of only the footer.
             if (!IsDisposed) if (accountPage) DesktopAccountPage(); else UpdateAccountFooter();
@@ -226,9 +229,10 @@ namespace CalraDex
                 cultureLabel.Text = culture[cultureIndex];
                 if (showcase != null && !showcase.IsDisposed) showcase.SetSlide(showcase.Slide + 1);
             };
+            // Rotation follows the client-area animation setting (0x1042).
             // Rotation counts as enabled if the system query fails or returns a nonzero value.
             // Only a successful query that reports zero turns it off.
-            int animations; bool enabled = !SystemParametersInfo(0x1012, 0, out animations, 0) || animations != 0;
+            int animations; bool enabled = !SystemParametersInfo(0x1042, 0, out animations, 0) || animations != 0;
             // The installer rotates its slides; the app starts with rotation off even when the
             // system allows it.
             rotation.Enabled = enabled && !appMode;

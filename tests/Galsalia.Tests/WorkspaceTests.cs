@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -79,6 +81,22 @@ namespace CalraDex.Tests {
         Ui.WaitFor(() => shows("重命名", "c.md") && Names(files).Contains("c.md|Acme"), "a renamed file");
         File.Delete(c);
         Ui.WaitFor(() => shows("删除", "c.md") && files.Items.Count == 1, "a deleted file");
+      } finally { Ui.Close(w); }
+    }
+
+    [Fact] public void AReadOfTheOldWorkspaceFinishingLateDoesNotShowInTheNewOne() {
+      string old = Workspace("a.md"), next = Path.Combine(TestHome.Path, "新资料", "Bravo");
+      // Enough folders that reading the old workspace again outlasts opening the new one.
+      Process.Start(new ProcessStartInfo("bash", "-c \"cd $0 && mkdir -p d{1..100}/e{1..600}\" " + old) { UseShellExecute = false }).WaitForExit();
+      Directory.CreateDirectory(next); File.WriteAllText(Path.Combine(next, "b.md"), "");
+      MainWindow w = Ui.Open(true);
+      try {
+        Ui.WaitFor(() => List(w, "文件").Items.Count == 1, "the old files");
+        // Two pool threads are free once the app's start-up work is done, so both reads start at once.
+        Task.WaitAll(Task.Run(() => Thread.Sleep(200)), Task.Run(() => Thread.Sleep(200)));
+        Ui.Run(() => { Ui.Find<Button>(w, "刷新").PerformClick(); Engine.SaveState(new LocalState { Workspace = Path.GetDirectoryName(next) }); Ui.Find<Button>(w, "我的工作台").PerformClick(); });
+        Ui.WaitFor(() => !Ui.Field<bool>(w, "workspaceRefreshing") && !Ui.Field<bool>(w, "workspaceReading"), "both reads");
+        Assert.Equal(new[] { "b.md|Bravo" }, Names(List(w, "文件")));
       } finally { Ui.Close(w); }
     }
 
