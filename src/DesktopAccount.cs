@@ -116,5 +116,5 @@ namespace CalraDex {
   internal sealed class DesktopProfile { public DesktopUser user; public long expiresAt; public object organization; public object membership; }
   internal sealed class DesktopGrant { public string status = ""; public string token = ""; public long expiresAt; }
   internal sealed class DesktopApiException : Exception { internal readonly int Status; internal DesktopApiException(int status, string message) : base(message) { Status = status; } }
-  internal sealed class StartConnection { internal readonly string ClientNonce; internal readonly DesktopLink StartedConnect; internal StartConnection(string nonce, DesktopLink ticket) { ClientNonce = nonce; StartedConnect = ticket; } }
+  internal sealed class StartConnection { internal readonly string ClientNonce; internal readonly DesktopLink Ticket; internal StartConnection(string nonce, DesktopLink ticket) { ClientNonce = nonce; Ticket = ticket; } }
 }

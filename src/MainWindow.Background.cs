@@ -132,13 +132,13 @@ async void RefreshAccountAndUpdates() {
 async void StartBackgroundServices() {
   trayMenu = new ContextMenuStrip();
   trayMenu.Items.Add("打开 Galsalia", null, ShowFromTray);
-  trayUpdate = new ToolStripMenuItem("版本与更新", null, WorkbenchFromTray);
+  trayUpdate = new ToolStripMenuItem("版本与更新", null, UpdatesFromTray);
   trayMenu.Items.Add(trayUpdate);
   trayMenu.Items.Add(new ToolStripSeparator());
   trayMenu.Items.Add("退出 Galsalia", null, ExitFromTray);
   trayIcon = new NotifyIcon { Icon = Icon, Text = "Galsalia", ContextMenuStrip = trayMenu, Visible = true };
-  trayIcon.DoubleClick += OpenRunning;
-  trayIcon.MouseClick += TrayDoubleClick;
+  trayIcon.DoubleClick += TrayIconDoubleClick;
+  trayIcon.MouseClick += TrayIconMouseClick;
   var confirmation = ApplicationUpdates.ConfirmStartup();
   // An empty confirmation leaves the current message in place.
   if (confirmation.Length > 0) updateMessage = confirmation;

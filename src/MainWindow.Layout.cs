@@ -13,7 +13,7 @@ namespace CalraDex
         void AppSettings(){
             // Arm the flag that ReportingSettings clears, so the statistics card is built at most
             // once per render of this page.
-            ReportingSettingsPending=true;Page("APPLICATION","应用设置。","应用已保存在电脑中，可独立于下载的安装包运行。",false,0);
+            reportingSettingsPending=true;Page("APPLICATION","应用设置。","应用已保存在电脑中，可独立于下载的安装包运行。",false,0);
             Card("Galsalia · V"+Engine.AppVersion,Engine.AppDir);
             content.Controls.Add(ButtonOf("应用版本与更新",delegate{Updates();},false));
             ReportingSettings();
@@ -40,8 +40,8 @@ namespace CalraDex
                 },"",false);
         }
         void ReportingSettings(){
-            if(!ReportingSettingsPending)return;
-            ReportingSettingsPending=false;
+            if(!reportingSettingsPending)return;
+            reportingSettingsPending=false;
             var settings=Card("基础运行统计","仅回报随机安装标识、应用和助手版本、系统类型及运行时联网状态。从托盘退出后停止；不读取客户文件、邮件、工作区路径或硬件指纹。");
             // Checked is set before the handler is attached, so building the card never calls
             // SetEnabled.
@@ -340,7 +340,7 @@ namespace CalraDex
             updateTimer.Dispose();
             if(trayIcon!=null)trayIcon.Dispose();
             if(trayMenu!=null)trayMenu.Dispose();
-            if(unreadIcon!=null)unreadIcon.Dispose();
+            if(updateBadgeIcon!=null)updateBadgeIcon.Dispose();
         }
     }
 }

@@ -31,9 +31,9 @@ namespace CalraDex {
             // With no update ready the plain window icon is restored, so the badge never outlives
             // the ready state.
             if (!updateReady) { trayIcon.Icon = this.Icon; return; }
-            // The badged icon is built once and cached in unreadIcon, so later calls reuse it
+            // The badged icon is built once and cached in updateBadgeIcon, so later calls reuse it
             // instead of drawing again.
-            if (unreadIcon == null) using (Bitmap bitmap = this.Icon.ToBitmap())
+            if (updateBadgeIcon == null) using (Bitmap bitmap = this.Icon.ToBitmap())
                     using (Graphics graphics = Graphics.FromImage(bitmap)) {
                 // Draws a 10×10 dot with a 1-pixel inset from the bottom-right corner. On a
                 // 32-pixel bitmap it covers pixels 21 to 30.
@@ -41,9 +41,9 @@ namespace CalraDex {
                 // GetHicon creates an unmanaged icon handle. The clone keeps a managed copy, so
                 // the handle is destroyed at once and no GDI handle leaks. Without DestroyIcon,
                 // each new badge would leak one handle.
-                IntPtr h = bitmap.GetHicon(); unreadIcon = (Icon)Icon.FromHandle(h).Clone(); DestroyIcon(h);
+                IntPtr h = bitmap.GetHicon(); updateBadgeIcon = (Icon)Icon.FromHandle(h).Clone(); DestroyIcon(h);
             }
-            trayIcon.Icon = unreadIcon;
+            trayIcon.Icon = updateBadgeIcon;
         }
         /// <summary>
         /// Background checks may finish after the page has been left. The disposed test skips
@@ -73,9 +73,9 @@ namespace CalraDex {
             if (checkingUpdate) primary.Enabled = false;
         }
 
-        void AddAccountFooter(Panel quote) {
-            quote.Controls.Clear();
-            quote.Height = U(114);
+        void AddAccountFooter(Panel panel) {
+            panel.Controls.Clear();
+            panel.Height = U(114);
             accountFooterIdentity = new Label {
                 Text = "未登录", Dock = DockStyle.Top, Height = U(46),
                 ForeColor = Color.FromArgb(185,212,198), Font = DesktopFont(9f, false), AutoEllipsis = true
@@ -86,8 +86,8 @@ namespace CalraDex {
                 Font = DesktopFont(10f, false)
             };
             accountFooterAction.LinkClicked += delegate { Account(); };
-            quote.Controls.Add(accountFooterIdentity);
-            quote.Controls.Add(accountFooterAction);
+            panel.Controls.Add(accountFooterIdentity);
+            panel.Controls.Add(accountFooterAction);
         }
 
         void ProductCenterView(ProductInventory inventory) {

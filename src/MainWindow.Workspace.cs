@@ -204,15 +204,15 @@ namespace CalraDex
         void RotateCulture(object sender,EventArgs e) { cultureIndex=(cultureIndex+1)%culture.Count; cultureLabel.Text=culture[cultureIndex]; if (showcase!=null && !showcase.IsDisposed) showcase.SetSlide(showcase.Slide+1); }
         void MoreFunctions(object sender,EventArgs e) { Setup(); }
         void CloseWindow(object sender,EventArgs e) { Close(); }
-        void OpenRunning(object sender,EventArgs e) { RestoreWindow(); }
-        void WorkbenchFromTray(object sender,EventArgs e) { RestoreWindow(); Updates(); }
+        void TrayIconDoubleClick(object sender,EventArgs e) { RestoreWindow(); }
+        void UpdatesFromTray(object sender,EventArgs e) { RestoreWindow(); Updates(); }
         /// <summary>
         /// Leaving from the tray is refused while busy. allowExit is set before Close so the
         /// closing path can tell this exit apart from a plain close.
         /// </summary>
         void ExitFromTray(object sender,EventArgs e) { if (busy) return; allowExit=true; Close(); }
         void ShowFromTray(object sender,EventArgs e) { RestoreWindow(); }
-        void TrayDoubleClick(object sender,MouseEventArgs e) { if (e.Button==MouseButtons.Left) RestoreWindow(); }
+        void TrayIconMouseClick(object sender,MouseEventArgs e) { if (e.Button==MouseButtons.Left) RestoreWindow(); }
         static string ReadUpdateManifest() { return ApplicationUpdates.ReadManifest(); }
         void HomeClick(object sender,EventArgs e) { Home(); }
         static ProductInventory ReadProductInventory() { return ProductCenterService.Read(); }

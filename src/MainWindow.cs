@@ -39,7 +39,7 @@ namespace CalraDex
         EventHandler primaryAction;
         EventHandler backAction;
         LinkLabel rotationToggle;
-        bool ReportingSettingsPending;
+        bool reportingSettingsPending;
         float desktopDpi = 96, desktopCompact = 1f;
         readonly Dictionary<string, Font> desktopFonts = new Dictionary<string, Font>();
         Panel desktopHeader, desktopSide, desktopBody, desktopAccountPanel;
@@ -54,7 +54,7 @@ namespace CalraDex
         NotifyIcon trayIcon;
         ContextMenuStrip trayMenu;
         ToolStripMenuItem trayUpdate;
-        Icon unreadIcon;
+        Icon updateBadgeIcon;
         bool allowExit, checkingUpdate, updateReady, updatesPage;
         ApplicationRelease pendingRelease;
         string updateMessage = "打开终端时自动检查更新。";
@@ -141,7 +141,7 @@ namespace CalraDex
                 // If the user cancelled while Start was running, leave the page as it is; back may
                 // already have rendered home.
                 if (accountLinkCancellation.Token.IsCancellationRequested) return;
-                var ticket = started.StartedConnect;
+                var ticket = started.Ticket;
                 Card("确认连接码", "请确认终端连接码与网页显示一致：" + ticket.UserCode + "\r\n\r\n如不是你的操作或内容不一致，请取消。");
                 CodeCard("请确认以下连接码", ticket.UserCode);
                 Open(ticket.VerificationUrl);
@@ -274,11 +274,11 @@ namespace CalraDex
             // replace the progress page.
             if (busy) return;
             rotation.Stop();
-            // The install page is drawn in place; LegacySetup reloads state itself.
-            LegacySetup();
+            // The install page is drawn in place; SetupPage reloads state itself.
+            SetupPage();
         }
 
-        void LegacySetup()
+        void SetupPage()
         {
             if (busy) return;
             state = Engine.LoadState();
