@@ -115,7 +115,7 @@ namespace CalraDex
                 // example, 86400 becomes 1970-01-02 before local conversion.
                 Card(desktopSession.user.maskedEmail, (desktopAccountOffline ? "当前离线，尚未重新验证登录状态。" : "已连接 Galsalia 官网账号。") + "\r\n注册日期：" + new DateTime(1970, 1, 1).AddSeconds(desktopSession.user.registeredAt).ToLocalTime().ToString("yyyy-MM-dd"));
                 Card("账号与权益", "产品获取记录、资讯订阅及已连接设备可在官网“我的”中查看。付费产品与在线交付以正式发布状态为准。");
-                Actions("打开官网个人空间  →", (EventHandler)delegate { Open("https://galsalia.example/account?lang=zh"); }, "退出账号", async delegate { await AccountClient.SignOutAsync(desktopSession); desktopSession = null; desktopAccountOffline = false; UpdateAccountFooter(); DesktopAccountPage(); });
+                Actions("打开官网个人空间  →", delegate { Open("https://galsalia.example/account?lang=zh"); }, "退出账号", async delegate { await AccountClient.SignOutAsync(desktopSession); desktopSession = null; desktopAccountOffline = false; UpdateAccountFooter(); DesktopAccountPage(); });
             }
             else
             {
@@ -132,7 +132,7 @@ namespace CalraDex
             // Cancel signals the token and draws the account page again; back signals it and goes
             // home. The pending awaits still finish, and each checks the token before touching the page.
             accountPage = true; var stop = new EventHandler(delegate { if (accountLinkCancellation != null) accountLinkCancellation.Cancel(); });
-            Actions("取消连接", CancelAccountLink, "返回工作台", (EventHandler)delegate { stop(null, EventArgs.Empty); Home(); });
+            Actions("取消连接", CancelAccountLink, "返回工作台", delegate { stop(null, EventArgs.Empty); Home(); });
             try
             {
                 // The same nonce must reach both Start and Poll, so it travels with the ticket in
@@ -265,7 +265,7 @@ namespace CalraDex
         void Welcome()
         {
             Page("WELCOME TO GALSALIA", "把 AI 用进真实业务。", "让 AI 应用走进每个人的真实工作。", true, 0);
-            Actions("下一步  →", (EventHandler)delegate { Setup(); }, "", null, "约几分钟完成", false);
+            Actions("下一步  →", delegate { Setup(); }, "", null, "约几分钟完成", false);
         }
 
         void Setup()
@@ -426,7 +426,7 @@ namespace CalraDex
                 content.Controls.Add(LabelOf("安装完成后可删除下载的安装包。应用已经独立保存在电脑中。", 10, Brand.Teal, true));
                 if (appMode)
                 {
-                    Actions("开始使用  →", (EventHandler)delegate { FinishOpen(); }, "程序位置", (EventHandler)delegate { Open(Engine.AppDir); }, "");
+                    Actions("开始使用  →", delegate { FinishOpen(); }, "程序位置", delegate { Open(Engine.AppDir); }, "");
                 }
                 else
                 {
@@ -442,7 +442,7 @@ namespace CalraDex
             }
             else
             {
-                Actions("重试安装", (EventHandler)delegate { Setup(); }, "保留当前页面", (EventHandler)delegate { footerHint.Text = "请复制错误信息后联系 " + GalsaliaAi.Support; });
+                Actions("重试安装", delegate { Setup(); }, "保留当前页面", delegate { footerHint.Text = "请复制错误信息后联系 " + GalsaliaAi.Support; });
                 if (!appMode && !Visible) Close();
             }
         }
@@ -458,7 +458,7 @@ namespace CalraDex
             if (state != null && !string.IsNullOrEmpty(state.Workspace)) Card("客户资料位置", state.Workspace);
             if (warnings.Count > 0) Card("入口设置提示", string.Join("\r\n", warnings) + "\r\n应用已登记，可在应用设置中修复快捷方式。");
             content.Controls.Add(LabelOf("安装完成后可删除下载的安装包。应用已经独立保存在电脑中。", 10, Brand.Teal, true));
-            Actions(appMode ? "开始使用  →" : "完成并打开  →", (EventHandler)delegate { FinishOpen(); }, "程序位置", (EventHandler)delegate { Open(Engine.AppDir); }, "应用 V0.1.0-preview.20", false);
+            Actions(appMode ? "开始使用  →" : "完成并打开  →", delegate { FinishOpen(); }, "程序位置", delegate { Open(Engine.AppDir); }, "应用 V0.1.0-preview.20", false);
         }
 
         void FinishOpen()
@@ -501,14 +501,14 @@ namespace CalraDex
             TextBox box = new TextBox { Text = Engine.Prompt(state, real), ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical, Width = U(700), Height = U(210), BackColor = Color.White, ForeColor = Brand.Ink, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(0, U(8), 0, U(20)) };
             content.Controls.Add(box);
             Card("资料保存在", state.Workspace);
-            Actions("复制并打开助手  →", (EventHandler)delegate
+            Actions("复制并打开助手  →", delegate
             {
                 Clipboard.SetText(box.Text);
                 Detection d = Engine.Detect();
                 // The prompt is already on the clipboard even when the assistant cannot be found.
                 if (string.IsNullOrEmpty(d.Exe)) { MessageBox.Show(this, "指令已复制，请手动打开 WorkBuddy。", "Galsalia"); return; }
                 Open(d.Exe); footerHint.Text = "已复制，在新会话中粘贴。";
-            }, "使用指引", (EventHandler)delegate { OpenGuide(); }, "");
+            }, "使用指引", delegate { OpenGuide(); }, "");
         }
 
         void LegacySkills()
@@ -516,9 +516,9 @@ namespace CalraDex
             Page("SKILLS", "技能与更新。", "查看当前版本，从这里继续部署和使用。", false, 0);
             Card("外贸客户开发工作台 · 免费基础版", "当前技能内容 V0.4.3。完整交付建档、背调、策略、独立评分、九阶段与持续档案。");
             Card("后续进阶", "高级销售技能、邮箱接入和自动化后续发布，具体范围和获取条件以发布说明为准。");
-            content.Controls.Add(ButtonOf("应用版本与更新", (EventHandler)delegate { Updates(); }, false));
+            content.Controls.Add(ButtonOf("应用版本与更新", delegate { Updates(); }, false));
             content.Controls.Add(LabelOf("应用更新保留客户资料；技能规则升级会另行说明并确认。", 10, Brand.Muted, false));
-            Actions("部署或修复  →", (EventHandler)delegate { Setup(); }, "版本记录", (EventHandler)delegate { Open("https://galsalia.example/docs/release-notes?lang=zh"); }, "");
+            Actions("部署或修复  →", delegate { Setup(); }, "版本记录", delegate { Open("https://galsalia.example/docs/release-notes?lang=zh"); }, "");
         }
 
         void Account()
