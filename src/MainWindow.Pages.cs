@@ -37,7 +37,7 @@ namespace CalraDex {
                     using (Graphics graphics = Graphics.FromImage(bitmap)) {
                 // Draws a 10×10 dot with a 1-pixel inset from the bottom-right corner. On a
                 // 32-pixel bitmap it covers pixels 21 to 30.
-                using (SolidBrush dot = new SolidBrush(Color.FromArgb(20,122,109))) graphics.FillEllipse(dot, bitmap.Width-11, bitmap.Height-11, 10, 10);
+                using (SolidBrush dot = new SolidBrush(Brand.Teal)) graphics.FillEllipse(dot, bitmap.Width-11, bitmap.Height-11, 10, 10);
                 // GetHicon creates an unmanaged icon handle. The clone keeps a managed copy, so
                 // the handle is destroyed at once and no GDI handle leaks. Without DestroyIcon,
                 // each new badge would leak one handle.
@@ -52,7 +52,7 @@ namespace CalraDex {
         void UpdateStatus() { if (updateStatusLabel != null && !updateStatusLabel.IsDisposed) updateStatusLabel.Text = updateMessage; }
         void Updates() {
             if (busy) return; Page("APPLICATION UPDATES", "每一次更新，继续向前。", "后台准备，方便时重启。客户资料、工作区及已有助手技能继续保留。"); updatesPage = true;
-            FlowLayoutPanel card = Card("Galsalia · 0.1.0-preview.20", updateMessage);
+            FlowLayoutPanel card = Card("Galsalia · " + Engine.AppVersion, updateMessage);
             // Relies on Card putting the message label at index 1, so UpdateStatus can change the
             // text later without rebuilding the page.
             updateStatusLabel = (Label)card.Controls[1];
@@ -102,14 +102,14 @@ namespace CalraDex {
                 Version local; string summary = (Version.TryParse(inventory.Version, out local) ? "V"+inventory.Version : "版本待核对") + " · 已部署";
                 // The branches are exclusive. An available update takes priority over downgrade
                 // and repair notices.
-                if (inventory.UpdateAvailable) summary += "\r\n有更新：V0.4.3";
+                if (inventory.UpdateAvailable) summary += "\r\n有更新：V" + Engine.SkillVersion;
                 else if (inventory.Assessment != null && inventory.Assessment.Downgrade) summary += "\r\n当前技能比本安装包更新，已继续保留。";
                 else if (inventory.RepairNeeded) summary += "\r\n本机文件需要检查，可备份后修复。";
                 FlowLayoutPanel card = Card("外贸标准技能", summary);
                 FlowLayoutPanel row = Row();
                 row.Controls.Add(ButtonOf("开始使用", async delegate { await BeginUsing(); }, true));
                 // Update and repair share one button, and both run the same install call.
-                if (inventory.UpdateAvailable || inventory.RepairNeeded) row.Controls.Add(ButtonOf(inventory.UpdateAvailable ? "更新到 V0.4.3" : "检查并修复", async delegate { await InstallStandardSkill(false); }, false));
+                if (inventory.UpdateAvailable || inventory.RepairNeeded) row.Controls.Add(ButtonOf(inventory.UpdateAvailable ? "更新到 V" + Engine.SkillVersion : "检查并修复", async delegate { await InstallStandardSkill(false); }, false));
                 if (inventory.State!=null && !string.IsNullOrEmpty(inventory.State.Workspace)) row.Controls.Add(ButtonOf("打开资料", delegate { Open(inventory.State.Workspace); }, false));
                 card.Controls.Add(row);
             } else Card("尚未部署技能", "可在下方安装外贸标准技能，已有客户资料会保留。");
@@ -137,7 +137,7 @@ namespace CalraDex {
 
             content.Controls.Add(LabelOf("更多产品", 14, Brand.Ink, true));
             if (!inventory.Installed) {
-                FlowLayoutPanel install = Card("外贸标准技能", "V0.4.3 · 免费\r\n客户建档与背调、开发策略、开发信与独立评分，持续保存客户资料。");
+                FlowLayoutPanel install = Card("外贸标准技能", "V" + Engine.SkillVersion + " · 免费\r\n客户建档与背调、开发策略、开发信与独立评分，持续保存客户资料。");
                 install.Controls.Add(ButtonOf("一键安装", async delegate { await InstallStandardSkill(false); }, true));
             }
             FlowLayoutPanel advanced = Card("高级销售技能", "即将推出\r\n后续产品、适用范围和获取方式以正式发布为准。");
@@ -145,7 +145,7 @@ namespace CalraDex {
             FlowLayoutPanel mailbox = Card("邮箱接入与自动化", "即将推出\r\n更多产品将在这里展示，按发布说明获取和安装。");
             mailbox.Controls.Add(ButtonOf("获取发布信息", delegate { Open("https://vendor.example/account?lang=zh"); }, false));
 
-            FlowLayoutPanel management = Card("应用管理", "Galsalia 0.1.0-preview.20\r\n"+Engine.AppDir);
+            FlowLayoutPanel management = Card("应用管理", "Galsalia "+Engine.AppVersion+"\r\n"+Engine.AppDir);
             FlowLayoutPanel managementRow = Row();
             managementRow.Controls.Add(ButtonOf(updateReady?"新版已准备好":"版本与更新", delegate { Updates(); }, false));
             managementRow.Controls.Add(ButtonOf("应用设置", delegate { AppSettings(); }, false));
@@ -179,7 +179,7 @@ namespace CalraDex {
             // A missing or deleted folder shows the setup card and stops before any monitor or
             // list is created.
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) {
-                Card("先准备你的工作区", "安装随应用交付的外贸标准技能 V0.4.3，把客户档案和工作成果保存在自己的电脑。完成后，这里显示文件、变化和跟进事项。");
+                Card("先准备你的工作区", "安装随应用交付的外贸标准技能 V" + Engine.SkillVersion + "，把客户档案和工作成果保存在自己的电脑。完成后，这里显示文件、变化和跟进事项。");
                 Actions("开始使用  →", async delegate { await BeginUsing(); }, "产品中心", delegate { ProductCenter(); }, ""); return;
             }
             // PlainPath runs before the monitor starts. If either throws, the page shows the

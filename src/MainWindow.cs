@@ -327,7 +327,7 @@ namespace CalraDex
             if (assessment != null && assessment.RequiresConsent)
             {
                 skillOptions.Controls.Add(LabelOf(assessment.Downgrade ? "已有技能版本更新，请确认回退" : "已有同名技能，先备份再升级", 12, Brand.Ink, true));
-                skillOptions.Controls.Add(LabelOf("现有：" + assessment.CurrentVersion + "    本包：V0.4.3\r\n原技能将完整保存到技能仓库之外，客户档案和日志继续保留。", 10, Brand.Muted, false));
+                skillOptions.Controls.Add(LabelOf("现有：" + assessment.CurrentVersion + "    本包：V" + Engine.SkillVersion + "\r\n原技能将完整保存到技能仓库之外，客户档案和日志继续保留。", 10, Brand.Muted, false));
                 approveReplacement = new CheckBox
                 {
                     Text = assessment.Downgrade ? "我确认备份现有技能，并回退安装本包版本。" : "我同意完整备份原技能后，安装本包技能。",
@@ -458,7 +458,7 @@ namespace CalraDex
             if (state != null && !string.IsNullOrEmpty(state.Workspace)) Card("客户资料位置", state.Workspace);
             if (warnings.Count > 0) Card("入口设置提示", string.Join("\r\n", warnings) + "\r\n应用已登记，可在应用设置中修复快捷方式。");
             content.Controls.Add(LabelOf("安装完成后可删除下载的安装包。应用已经独立保存在电脑中。", 10, Brand.Teal, true));
-            Actions(appMode ? "开始使用  →" : "完成并打开  →", delegate { FinishOpen(); }, "程序位置", delegate { Open(Engine.AppDir); }, "应用 V0.1.0-preview.20", false);
+            Actions(appMode ? "开始使用  →" : "完成并打开  →", delegate { FinishOpen(); }, "程序位置", delegate { Open(Engine.AppDir); }, "应用 V" + Engine.AppVersion, false);
         }
 
         void FinishOpen()
@@ -514,7 +514,7 @@ namespace CalraDex
         void LegacySkills()
         {
             Page("SKILLS", "技能与更新。", "查看当前版本，从这里继续部署和使用。", false, 0);
-            Card("外贸客户开发工作台 · 免费基础版", "当前技能内容 V0.4.3。完整交付建档、背调、策略、独立评分、九阶段与持续档案。");
+            Card("外贸客户开发工作台 · 免费基础版", "当前技能内容 V" + Engine.SkillVersion + "。完整交付建档、背调、策略、独立评分、九阶段与持续档案。");
             Card("后续进阶", "高级销售技能、邮箱接入和自动化后续发布，具体范围和获取条件以发布说明为准。");
             content.Controls.Add(ButtonOf("应用版本与更新", delegate { Updates(); }, false));
             content.Controls.Add(LabelOf("应用更新保留客户资料；技能规则升级会另行说明并确认。", 10, Brand.Muted, false));

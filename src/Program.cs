@@ -31,7 +31,7 @@ namespace CalraDex {
         // An automatic update never installs over a skill that needs consent, such as a downgrade
         // or a differing same-name skill.
         if (automatic) return;
-        string message = inventory.Assessment.Downgrade ? "当前技能比本安装包更新。继续将完整备份，并安装本包 V0.4.3；客户资料保留。是否继续？" : "已有同名技能需要确认。将完整备份后安装新版，客户资料保留。是否继续？";
+        string message = inventory.Assessment.Downgrade ? "当前技能比本安装包更新。继续将完整备份，并安装本包 V" + Engine.SkillVersion + "；客户资料保留。是否继续？" : "已有同名技能需要确认。将完整备份后安装新版，客户资料保留。是否继续？";
         if (MessageBox.Show(this, message, "Galsalia", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return;
       }
       // Checked again because the consent dialog pumps messages, and another install could have
@@ -49,7 +49,7 @@ namespace CalraDex {
         string target = inventory.State != null && !string.IsNullOrEmpty(inventory.State.Workspace) ? inventory.State.Workspace : Engine.ProposedWorkspace(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Galsalia"));
         LocalState next = await Task.Run(() => Engine.InstallSkill(target));
         state = next;
-        productMessage = "外贸标准技能 V0.4.3 已部署。可以开始使用。";
+        productMessage = "外贸标准技能 V" + Engine.SkillVersion + " 已部署。可以开始使用。";
       } catch (Exception x) {
         productMessage = "本次安装尚未完成：" + x.Message;
         if (!automatic && !IsDisposed) MessageBox.Show(this, productMessage, "Galsalia", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -220,7 +220,7 @@ namespace CalraDex {
     }
   }
 
-  internal sealed class LocalState { public string AppVersion="0.1.0-preview.20"; public string ProductVersion="0.4.3"; public string Workspace=""; public string AssistantExe=""; public string AssistantVersion=""; public string SkillPath=""; public bool SkillFilesInstalled; public bool InstallationComplete; public string LastSkillBackupPath=""; public string AssistantSessionCheck="not_run"; public string ModelAcceptance="not_run"; public string InstalledAt=""; }
+  internal sealed class LocalState { public string AppVersion=Engine.AppVersion; public string ProductVersion=Engine.SkillVersion; public string Workspace=""; public string AssistantExe=""; public string AssistantVersion=""; public string SkillPath=""; public bool SkillFilesInstalled; public bool InstallationComplete; public string LastSkillBackupPath=""; public string AssistantSessionCheck="not_run"; public string ModelAcceptance="not_run"; public string InstalledAt=""; }
   internal sealed class Detection { public bool CanInstall; public bool IsRunning; public string Exe=""; public string Version=""; public string Skills=""; public string Detail=""; public string Source=""; }
   internal sealed class SkillReceipt { public string Owner="Galsalia"; public string Target=""; public string Version=""; public string InstalledAt=""; public Dictionary<string,string> Files=new Dictionary<string,string>(); }
   internal sealed class SkillAssessment { public bool Exists; public bool RequiresConsent; public bool SameContent; public bool Downgrade; public int ChangedFiles; public int AddedFiles; public int ExtraFiles; public string Target=""; public string CurrentVersion="未标注"; public Dictionary<string,string> Files=new Dictionary<string,string>(); }
