@@ -34,8 +34,8 @@ namespace CalraDex
                         // after Process.Start succeeds, so a failed start keeps the app open.
                         // Otherwise FormClosing would hide the window to the tray instead of
                         // closing it.
-                        var process=new ProcessStartInfo(WindowsIntegration.Uninstaller,"--wait-for-pid "+Process.GetCurrentProcess().Id){UseShellExecute=false};
-                        Process.Start(process);allowExit=true;Close();
+                        var start=new ProcessStartInfo(WindowsIntegration.Uninstaller,"--wait-for-pid "+Process.GetCurrentProcess().Id){UseShellExecute=false};
+                        Process.Start(start);allowExit=true;Close();
                     }catch(Exception ex){MessageBox.Show(this,ex.Message,"Galsalia");}
                 },"",false);
         }

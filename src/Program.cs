@@ -47,8 +47,7 @@ namespace CalraDex {
         // Reuses the workspace recorded in state so customer data stays in place; only a first
         // install proposes a folder under Documents.
         string target = inventory.State != null && !string.IsNullOrEmpty(inventory.State.Workspace) ? inventory.State.Workspace : Engine.ProposedWorkspace(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Galsalia"));
-        LocalState next = await Task.Run(() => Engine.InstallSkill(target));
-        state = next;
+        state = await Task.Run(() => Engine.InstallSkill(target));
         productMessage = "外贸标准技能 V" + Engine.SkillVersion + " 已部署。可以开始使用。";
       } catch (Exception x) {
         productMessage = "本次安装尚未完成：" + x.Message;
