@@ -83,11 +83,13 @@ namespace CalraDex.Tests {
     [Fact]
     public void SignOutEndsTheSessionHereAndAtTheService() {
       TestHome.Clean();
-      string token = Connect().token;
+      // Connected from the window, so no restore of a saved session is in flight when it signs out.
       MainWindow window = Ui.Open(true);
       try {
-        WaitConnected(window);
         Footer(window);
+        Ui.Click(window, "注册 / 登录");
+        WaitConnected(window);
+        string token = DesktopAccount.Load().token;
         Ui.Click(window, "退出账号");
         Ui.WaitFor(() => Ui.Shows(window, "未登录") && Ui.Find<Button>(window, "注册 / 登录") != null, "the signed-out page");
         Assert.Null(DesktopAccount.Load());
